@@ -2190,7 +2190,7 @@ namespace SelroLix.SPC
                         if ((OnReceive != null) &&
                             (tmp_rxthreshold != 0) &&
                             (tmp_fReceivedData >= tmp_rxthreshold))
-                            AddEventToQueue(FTSPCOnCommEvents.ftspcEventRxChar, 0);
+                            AddEventToQueue(FTSPCOnCommEvents.ftspcEventRxChar);
 
                         if ((Events & CommEventFlags.BREAK) > 0)
                         {
