@@ -247,10 +247,7 @@ static struct port *enter(HANDLE h)
 
 static BOOL leave(BOOL result)
 {
-    DWORD code = last_error;
     pthread_mutex_unlock(&lock);
-    if (!result)
-        fail(code);
     return result;
 }
 
@@ -306,7 +303,8 @@ HANDLE CreateFileA(const char *name, DWORD access, DWORD share, void *security, 
         p->mask = p->events = p->errors = p->queued = 0;
         set_lines(p, 1, 1);
     }
-    return leave(h != INVALID_HANDLE_VALUE) ? h : INVALID_HANDLE_VALUE;
+    leave(1);
+    return h;
 }
 
 BOOL CloseHandle(HANDLE h)
@@ -582,7 +580,8 @@ HANDLE CreateEventA(void *security, BOOL manual, BOOL initial, const char *name)
         }
     if (!h)
         fail(ERROR_NOT_ENOUGH_MEMORY);
-    return leave(h != NULL) ? h : NULL;
+    leave(1);
+    return h;
 }
 
 DWORD WaitForSingleObject(HANDLE h, DWORD ms)
