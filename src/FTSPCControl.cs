@@ -131,7 +131,7 @@ namespace SelroLix.SPC
                 {
                     // A target that does not implement ISynchronizeInvoke fails the cast, and is
                     // then treated as needing no marshalling.
-                    target = (System.ComponentModel.ISynchronizeInvoke)del.Target;
+                    target = (System.ComponentModel.ISynchronizeInvoke)invoker.Target;
                 }
                 catch (Exception)
                 {
@@ -1943,18 +1943,18 @@ namespace SelroLix.SPC
                                 if (OnBreak != null) Fire(OnBreak, true, this);
                                 break;
                             case FTSPCOnCommEvents.ftspcEventCts:
+                                // Clearing the pending flag before firing lets a new CTS
+                                // change be queued while the handler is still running.
+                                lock (thisLock) isCTS = false;
                                 if (OnCts != null)
                                 {
-                                    // Clearing the pending flag before firing lets a new CTS
-                                    // change be queued while the handler is still running.
-                                    lock (thisLock) isCTS = false;
                                     Fire(OnCts, true, this);
                                 }
                                 break;
                             case FTSPCOnCommEvents.ftspcEventDsr:
+                                lock (thisLock) isDSR = false;
                                 if (OnDsr != null)
                                 {
-                                    lock (thisLock) isDSR = false;
                                     Fire(OnDsr, true, this);
                                 }
                                 break;
@@ -1965,16 +1965,16 @@ namespace SelroLix.SPC
                                 }
                                 break;
                             case FTSPCOnCommEvents.ftspcEventRing:
+                                lock (thisLock) isRING = false;
                                 if (OnRing != null)
                                 {
-                                    lock (thisLock) isRING = false;
                                     Fire(OnRing, true, this);
                                 }
                                 break;
                             case FTSPCOnCommEvents.ftspcEventDcd:
+                                lock (thisLock) isDCD = false;
                                 if (OnDcd != null)
                                 {
-                                    lock (thisLock) isDCD = false;
                                     Fire(OnDcd, true, this);
                                 }
                                 break;
@@ -2034,8 +2034,8 @@ namespace SelroLix.SPC
         /// <summary>
         /// Queues one event for the queue thread under thisLock. CTS, DCD, DSR and RING are
         /// coalesced: while one of those kinds is still waiting to be fired, its flag is set and
-        /// any further event of that kind is dropped. The queue thread clears the flag just before
-        /// it fires the handler, so at most one of each line event is pending at a time. Error is
+        /// any further event of that kind is dropped. The queue thread clears the flag when it
+        /// dequeues the event, before it fires any handler, so at most one of each line event is pending at a time. Error is
         /// stored only for ftspcEventError; for every other kind it is ignored.
         /// </summary>
         private void AddEventToQueue(FTSPCOnCommEvents OCC, UInt32 Param1, FTSPCCommErrors Error)

@@ -64,6 +64,7 @@ public abstract class PairFixture : IDisposable
         {
             if (watch.ElapsedMilliseconds > ms)
                 return false;
+            Application.DoEvents();
             Thread.Sleep(10);
         }
         return true;
@@ -426,5 +427,42 @@ public class RuleTests : PairFixture
         Assert.Equal(19200u, a.BaudRate);
         Open(a);
         Fails(87, () => a.SetSettingsFromString("9600,q,8,1"));
+    }
+
+    [Fact]
+    public void LineHandlersAttachedAfterOpenFire()
+    {
+        Open(a, b);
+        int cts = 0, dsr = 0;
+        b.OnCts += s => Interlocked.Increment(ref cts);
+        b.OnDsr += s => Interlocked.Increment(ref dsr);
+        a.Rts = false;
+        a.Dtr = false;
+        Assert.True(WaitFor(() => cts > 0 && dsr > 0));
+    }
+
+    private class Receiver : Form
+    {
+        public bool? OffThread { get; private set; }
+
+        public void Received(object sender, uint count)
+        {
+            OffThread = InvokeRequired;
+        }
+    }
+
+    [Fact]
+    public void AFormsHandlerRunsOnItsThreadBesideAnotherSubscriber()
+    {
+        using (var form = new Receiver())
+        {
+            Assert.NotEqual(IntPtr.Zero, form.Handle);
+            b.OnReceive += form.Received;
+            b.OnReceive += (s, count) => { };
+            Open(a, b);
+            a.WriteArray(Bytes("x"));
+            Assert.True(WaitFor(() => form.OffThread.HasValue));
+            Assert.False(form.OffThread);
+        }
     }
 }
