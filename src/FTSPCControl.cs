@@ -2035,8 +2035,9 @@ namespace SelroLix.SPC
         /// Queues one event for the queue thread under thisLock. CTS, DCD, DSR and RING are
         /// coalesced: while one of those kinds is still waiting to be fired, its flag is set and
         /// any further event of that kind is dropped. The queue thread clears the flag when it
-        /// dequeues the event, before it fires any handler, so at most one of each line event is pending at a time. Error is
-        /// stored only for ftspcEventError; for every other kind it is ignored.
+        /// dequeues the event, before it fires any handler, so at most one of each line event is
+        /// pending at a time. Error is stored only for ftspcEventError; for every other kind it
+        /// is ignored.
         /// </summary>
         private void AddEventToQueue(FTSPCOnCommEvents OCC, UInt32 Param1, FTSPCCommErrors Error)
         {
