@@ -622,11 +622,8 @@ DWORD QueryDosDeviceA(const char *name, char *buffer, DWORD size)
     load_pairs();
     for (int i = 0; i < port_count; i++)
         need += strlen(ports[i].name) + 1;
-    if (size < need) {
-        fail(ERROR_INSUFFICIENT_BUFFER);
-        leave(0);
-        return 0;
-    }
+    if (size < need)
+        return leave(fail(ERROR_INSUFFICIENT_BUFFER));
     for (int i = 0; i < port_count; i++) {
         strcpy(buffer + at, ports[i].name);
         at += strlen(ports[i].name) + 1;
