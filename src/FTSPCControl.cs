@@ -502,15 +502,15 @@ namespace SelroLix.SPC
         public void Close()
         {
             // Clears isOpen first, then wakes both workers. The queue thread gets 2 seconds to
-            // finish before it is aborted; the event thread gets 1 ms. The handle is closed last,
+            // finish before it is aborted; the event thread gets 1 ms. The close signals are reset
+            // only then, so a worker busy when Close began still sees its signal, and a signal
+            // no worker took does not end the next Open's workers. The handle is closed last,
             // and hPort returns to -1 only if CloseHandle succeeds.
             if (this.isOpen)
             {
                 this.isOpen = false;
-                if (eventEventQueueClose.Set())
-                    eventEventQueueClose.Reset();
-                if (closeEvent.Set())
-                    closeEvent.Reset();
+                eventEventQueueClose.Set();
+                closeEvent.Set();
                 if ((eventQueueThread != null) && (eventThread != null))
                 {
                     if (!(eventQueueThread.Join(2000)))
@@ -518,6 +518,8 @@ namespace SelroLix.SPC
                     if (!(eventThread.Join(1)))
                         eventThread.Abort();
                 }
+                eventEventQueueClose.Reset();
+                closeEvent.Reset();
                 if (m_CommAPI.CloseHandle(hPort))
                 {
                     hPort = new IntPtr(-1);

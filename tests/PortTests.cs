@@ -122,7 +122,9 @@ public class JobTests : PairFixture
         Assert.True(a.IsOpened);
         AssertLineError(FTSPCCommErrors.ftspcErrorParity);
 
+        var watch = Stopwatch.StartNew();
         a.Close();
+        Assert.InRange(watch.ElapsedMilliseconds, 0, 1000);
         Assert.False(a.IsOpened);
         a.Parity = FTSPCParity.ftspcParityNone;
         Open(a);
