@@ -2407,8 +2407,9 @@ namespace SelroLix.SPC
                                 // Bytes taken here are subtracted from the counters the event
                                 // thread keeps, so InQUsedBytes and the OnReceive threshold check
                                 // reflect what is still unread until the next RXCHAR refresh.
-                                fReceivedData -= count;
-                                fInQUsedBytes -= count;
+                                // Bytes that came after the last count take them down to 0.
+                                fReceivedData = (count > fReceivedData) ? 0 : fReceivedData - count;
+                                fInQUsedBytes = (count > fInQUsedBytes) ? 0 : fInQUsedBytes - count;
                             }
                             isError = false;
                         }
@@ -2427,10 +2428,14 @@ namespace SelroLix.SPC
                                     isError = false;
                                     lock (thisLock)
                                     {
-                                        fReceivedData -= count;
-                                        fInQUsedBytes -= count;
+                                        fReceivedData = (count > fReceivedData) ? 0 : fReceivedData - count;
+                                        fInQUsedBytes = (count > fInQUsedBytes) ? 0 : fInQUsedBytes - count;
                                     }
                                 }
+                            }
+                            else
+                            {
+                                isError = true;
                             }
                         }
                         // On failure this falls through to the finally block and then to the final

@@ -214,6 +214,12 @@ public class JobTests : PairFixture
         a.WriteArray(Bytes("def"));
         Assert.True(WaitFor(() => received == 6));
         Assert.Equal(6u, b.InQUsedBytes);
+
+        // A byte with a parity error leaves the last count at 6; reading all 7 empties it.
+        a.Parity = FTSPCParity.ftspcParityEven;
+        AssertLineError(FTSPCCommErrors.ftspcErrorParity);
+        Assert.Equal(7, Read(b, 10).Length);
+        Assert.Equal(0u, b.InQUsedBytes);
     }
 
     [Fact]
