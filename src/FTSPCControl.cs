@@ -1930,12 +1930,13 @@ namespace SelroLix.SPC
                                 GETed = true;
                                 eventsCount = this.EventsQueue.Count;
                             }
-                        }
-                        // The manual-reset signal is cleared only once the queue is empty. While
-                        // events remain, WaitAny returns at once and the next one is taken.
-                        if (eventsCount == 0)
-                        {
-                            eventEventAdded.Reset();
+                            // The manual-reset signal is cleared only once the queue is empty, and
+                            // under the lock, so an event queued meanwhile sets it again after.
+                            // While events remain, WaitAny returns at once and the next is taken.
+                            if (eventsCount == 0)
+                            {
+                                eventEventAdded.Reset();
+                            }
                         }
                         if (!GETed) continue;
                         GETed = false;
@@ -2087,6 +2088,9 @@ namespace SelroLix.SPC
         {
             CommEventFlags Events = 0;
             UInt32 pEvtMask;
+            // Local copies for the threshold check; the fields of the same names are the queue
+            // thread's.
+            UInt32 tmp_rxthreshold, tmp_fReceivedData;
 
             ManualResetEvent portEvent = new ManualResetEvent(false);
             // The mask is set once, before threadEventStarted is signalled, so Open does not
