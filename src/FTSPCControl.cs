@@ -202,8 +202,8 @@ namespace SelroLix.SPC
             if (isOpen)
             {
                 Close();
-                base.Dispose(false);
             }
+            base.Dispose(b);
         }
         // Destructor
         ~FTSPCControl()
@@ -1856,6 +1856,8 @@ namespace SelroLix.SPC
                     }
                 }
             }
+            else
+                Marshal.FreeHGlobal(buffer);
             return devices;
         }
         #endregion // Helpfull methods
@@ -2630,8 +2632,11 @@ namespace SelroLix.SPC
                 if (ex.Message.Contains("ftspclib.dll"))
                     throw new FTSPCException(ERROR_MOD_NOT_FOUND, "method \"GetSerialPortDescription\"");
             }
-            Marshal.FreeHGlobal(unmanagedBuffer);
-            Marshal.FreeHGlobal(unmanagedPortName);
+            finally
+            {
+                Marshal.FreeHGlobal(unmanagedBuffer);
+                Marshal.FreeHGlobal(unmanagedPortName);
+            }
             return tmp_PortDescription;
         }
 
