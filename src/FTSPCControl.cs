@@ -1119,7 +1119,7 @@ namespace SelroLix.SPC
         /// <summary>
         /// Output waits on DSR and DTR is driven as a handshake line; RTS stays enabled.
         /// </summary>
-        private void SetHSDtsDsr()
+        private void SetHSDtrDsr()
         {
             DetailedSettings.OutCTS = false;
             DetailedSettings.OutDSR = true;
@@ -1722,7 +1722,7 @@ namespace SelroLix.SPC
                 switch (value)
                 {
                     case FTSPCFlowControl.ftspcFlowDtrDsr:
-                        SetHSDtsDsr();
+                        SetHSDtrDsr();
                         break;
                     case FTSPCFlowControl.ftspcFlowRtsCts:
                         SetHSRtsCts();
