@@ -537,10 +537,10 @@ namespace SelroLix.SPC
             {
                 if (BytesToWrite > 0)
                 {
-                    IntPtr bytesWritten = IntPtr.Zero;
+                    IntPtr overlapped = IntPtr.Zero;
                     if (OV != null)
                     {
-                        bytesWritten = OV._GetOverlapped();
+                        overlapped = OV._GetOverlapped();
                     }
                     else
                     {
@@ -549,7 +549,7 @@ namespace SelroLix.SPC
                         return;
                     }
                     UInt32 lpNumberOfBytesWritten = 0;
-                    if (!m_CommAPI.WriteFile(hPort, DataBuffer, BytesToWrite, ref lpNumberOfBytesWritten, bytesWritten))
+                    if (!m_CommAPI.WriteFile(hPort, DataBuffer, BytesToWrite, ref lpNumberOfBytesWritten, overlapped))
                     {
                         int error = Marshal.GetLastWin32Error();
                         if (error != (int)(LastWin32Errors.ERROR_IO_PENDING))
@@ -606,10 +606,10 @@ namespace SelroLix.SPC
                     count = BytesToWrite;
                 }
 
-                IntPtr bytesWritten = IntPtr.Zero;
+                IntPtr overlapped = IntPtr.Zero;
                 if (OV != null)
                 {
-                    bytesWritten = OV._GetOverlapped();
+                    overlapped = OV._GetOverlapped();
                 }
                 else
                 {
@@ -618,7 +618,7 @@ namespace SelroLix.SPC
                     return;
                 }
                 UInt32 lpNumberOfBytesWritten = 0;
-                if (!m_CommAPI.WriteFile(hPort, DataBuffer, count, ref lpNumberOfBytesWritten, bytesWritten))
+                if (!m_CommAPI.WriteFile(hPort, DataBuffer, count, ref lpNumberOfBytesWritten, overlapped))
                 {
                     int error = Marshal.GetLastWin32Error();
                     if (error != (int)(LastWin32Errors.ERROR_IO_PENDING))
