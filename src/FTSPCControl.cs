@@ -311,8 +311,8 @@ namespace SelroLix.SPC
                         timeouts.ReadIntervalTimeout = this.fReadIntervalTimeout;
                         timeouts.ReadTotalTimeoutConstant = fReadTotalTimeoutConstant;
                         timeouts.ReadTotalTimeoutMultiplier = fReadTotalTimeoutMultiplier;
-                        timeouts.WriteIntervalTimeoutConstant = fWriteTotalTimeoutConstant;
-                        timeouts.WriteIntervalTimeoutMultiplier = fWriteTotalTimeoutMultiplier;
+                        timeouts.WriteTotalTimeoutConstant = fWriteTotalTimeoutConstant;
+                        timeouts.WriteTotalTimeoutMultiplier = fWriteTotalTimeoutMultiplier;
                         m_CommAPI.SetCommTimeouts(hPort, timeouts);
                         UInt32 lpModemStat = 0;
                         // The current line states are queued as events before the threads start,
@@ -1374,7 +1374,7 @@ namespace SelroLix.SPC
         }
 
 
-        // Read Interval Timeout Constant
+        // Read Total Timeout Constant
         [Description("Constant used to calculate the total time-out period for read operations, in milliseconds. For each read operation, this value is added to the product of the ReadTotalTimeoutMultiplier member and the requested number of bytes.")]
         [DefaultValue(0L)]
         public UInt32 ReadTotalTimeoutConstant
@@ -1408,7 +1408,7 @@ namespace SelroLix.SPC
         }
 
 
-        // Read Interval Timeout Multiplier
+        // Read Total Timeout Multiplier
         [Description("Multiplier used to calculate the total time-out period for read operations, in milliseconds. For each read operation, this value is multiplied by the requested number of bytes to be read.")]
         [DefaultValue(0L)]
         public UInt32 ReadTotalTimeoutMultiplier
@@ -1570,7 +1570,7 @@ namespace SelroLix.SPC
         }
 
 
-        // Write Interval Timeout Constant
+        // Write Total Timeout Constant
         [Description("Constant used to calculate the total time-out period for write operations, in milliseconds. For each write operation, this value is added to the product of the WriteTotalTimeoutMultiplier member and the number of bytes to be written.")]
         [DefaultValue(0L)]
         public UInt32 WriteTotalTimeoutConstant
@@ -1588,7 +1588,7 @@ namespace SelroLix.SPC
                     CommTimeouts timeouts = new CommTimeouts();
                     if (m_CommAPI.GetCommTimeouts(hPort, timeouts))
                     {
-                        timeouts.WriteIntervalTimeoutConstant = value;
+                        timeouts.WriteTotalTimeoutConstant = value;
                         if (!m_CommAPI.SetCommTimeouts(hPort, timeouts))
                         {
                             _common.CreateExceptionAndError("property \"WriteIntervalTimeoutConstant\"");
@@ -1603,7 +1603,7 @@ namespace SelroLix.SPC
             }
         }
 
-        // Write Interval Timeout Multiplier
+        // Write Total Timeout Multiplier
         [Description("Multiplier used to calculate the total time-out period for write operations, in milliseconds. For each write operation, this value is multiplied by the number of bytes to be written.")]
         [DefaultValue(0L)]
         public UInt32 WriteTotalTimeoutMultiplier
@@ -1619,7 +1619,7 @@ namespace SelroLix.SPC
                     CommTimeouts timeouts = new CommTimeouts();
                     if (m_CommAPI.GetCommTimeouts(hPort, timeouts))
                     {
-                        timeouts.WriteIntervalTimeoutMultiplier = value;
+                        timeouts.WriteTotalTimeoutMultiplier = value;
                         if (!m_CommAPI.SetCommTimeouts(hPort, timeouts))
                         {
                             _common.CreateExceptionAndError("property \"WriteIntervalTimeoutMultiplier\"");

@@ -186,8 +186,8 @@ namespace SelroLix.SPC
         public UInt32 ReadIntervalTimeout;
         public UInt32 ReadTotalTimeoutMultiplier;
         public UInt32 ReadTotalTimeoutConstant;
-        public UInt32 WriteIntervalTimeoutMultiplier;
-        public UInt32 WriteIntervalTimeoutConstant;
+        public UInt32 WriteTotalTimeoutMultiplier;
+        public UInt32 WriteTotalTimeoutConstant;
     }
 
     /// <summary>
