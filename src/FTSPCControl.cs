@@ -1921,7 +1921,7 @@ namespace SelroLix.SPC
                     // keeps waiting until the close signal arrives.
                     if (hPort != new IntPtr(-1))
                     {
-                        Boolean GETed = false;
+                        Boolean dequeued = false;
                         int eventsCount = 0;
 
                         lock (thisLock)
@@ -1929,7 +1929,7 @@ namespace SelroLix.SPC
                             if (this.EventsQueue.Count > 0)
                             {
                                 QE = (TSPCEvent)this.EventsQueue.Dequeue();
-                                GETed = true;
+                                dequeued = true;
                                 eventsCount = this.EventsQueue.Count;
                             }
                             // The manual-reset signal is cleared only once the queue is empty, and
@@ -1940,8 +1940,7 @@ namespace SelroLix.SPC
                                 eventEventAdded.Reset();
                             }
                         }
-                        if (!GETed) continue;
-                        GETed = false;
+                        if (!dequeued) continue;
                         switch (QE.EV)
                         {
                             case FTSPCOnCommEvents.ftspcEventBreak:
@@ -2098,10 +2097,10 @@ namespace SelroLix.SPC
             // The mask is set once, before threadEventStarted is signalled, so Open does not
             // return until the port is already being watched for events.
             m_CommAPI.SetCommMask(hPort, CommEventFlags.ALLPC);
-            NativeOverlapped overlapped_ = new NativeOverlapped();
+            NativeOverlapped overlapped = new NativeOverlapped();
             // WaitCommEvent signals this manual-reset event on completion. wh[0] is the port,
             // wh[1] is the close request, and WaitAny returns the index of whichever fired.
-            overlapped_.EventHandle = portEvent.SafeWaitHandle.DangerousGetHandle();
+            overlapped.EventHandle = portEvent.SafeWaitHandle.DangerousGetHandle();
 
             WaitHandle[] wh = new WaitHandle[2];
             wh[0] = portEvent;
@@ -2115,7 +2114,7 @@ namespace SelroLix.SPC
                     while (hPort != new IntPtr(-1))
                     {
                         pEvtMask = 0;
-                        if (!(m_CommAPI.WaitCommEvent(hPort, ref pEvtMask, ref overlapped_)))
+                        if (!(m_CommAPI.WaitCommEvent(hPort, ref pEvtMask, ref overlapped)))
                         {
                             int error = Marshal.GetLastWin32Error();
                             if (error == (int)LastWin32Errors.ERROR_IO_PENDING)
@@ -2621,11 +2620,11 @@ namespace SelroLix.SPC
 
             IntPtr unmanagedBuffer = Marshal.AllocHGlobal(bufferSize);
 
-            string tmp_PortDescription = "";
+            string portDescription = "";
             try
             {
                 FtGetSerialPortDescription(unmanagedPortName, unmanagedBuffer, portDescriptionSize);
-                tmp_PortDescription = Marshal.PtrToStringAuto(unmanagedBuffer);
+                portDescription = Marshal.PtrToStringAuto(unmanagedBuffer);
             }
             catch (Exception ex)
             {
@@ -2637,7 +2636,7 @@ namespace SelroLix.SPC
                 Marshal.FreeHGlobal(unmanagedBuffer);
                 Marshal.FreeHGlobal(unmanagedPortName);
             }
-            return tmp_PortDescription;
+            return portDescription;
         }
 
         [DllImport("kernel32.dll", EntryPoint = "SetLastError")]
