@@ -319,16 +319,10 @@ namespace SelroLix.SPC
                         // so handlers learn the initial CTS, DSR, DCD and RING state. They are
                         // delivered only if a handler is attached when they are dequeued.
                         m_CommAPI.GetCommModemStatus(hPort, ref lpModemStat);
-                        // These locals shadow the pending-event fields of the same names; the
-                        // fields are changed only inside AddEventToQueue.
-                        bool isCTS = (lpModemStat & MS_CTS_ON) != 0;
-                        bool isDSR = (lpModemStat & MS_DSR_ON) != 0;
-                        bool isDCD = (lpModemStat & MS_RLSD_ON) != 0;
-                        bool isRING = (lpModemStat & MS_RING_ON) != 0;
-                        if (isCTS) AddEventToQueue(FTSPCOnCommEvents.ftspcEventCts);
-                        if (isDSR) AddEventToQueue(FTSPCOnCommEvents.ftspcEventDsr);
-                        if (isDCD) AddEventToQueue(FTSPCOnCommEvents.ftspcEventDcd);
-                        if (isRING) AddEventToQueue(FTSPCOnCommEvents.ftspcEventRing);
+                        if ((lpModemStat & MS_CTS_ON) != 0) AddEventToQueue(FTSPCOnCommEvents.ftspcEventCts);
+                        if ((lpModemStat & MS_DSR_ON) != 0) AddEventToQueue(FTSPCOnCommEvents.ftspcEventDsr);
+                        if ((lpModemStat & MS_RLSD_ON) != 0) AddEventToQueue(FTSPCOnCommEvents.ftspcEventDcd);
+                        if ((lpModemStat & MS_RING_ON) != 0) AddEventToQueue(FTSPCOnCommEvents.ftspcEventRing);
 
                         //run the thread for async event
                         eventThread = new Thread(new ThreadStart(this.CommEventThread));
@@ -685,8 +679,7 @@ namespace SelroLix.SPC
 
                 else if (BytesToWrite == UInt32.MaxValue)
                 {
-                    tempBuf = new byte[(UInt32)(DataBuffer.Length)];
-                    tempBuf = (byte[])DataBuffer;
+                    tempBuf = DataBuffer;
                 }
                 else
                 {
@@ -1771,9 +1764,8 @@ namespace SelroLix.SPC
             // 1 gives "COM3" and index 2 gives the empty string after the final separator.
             if (AllCOMPortsList != "")
             {
-                string ports = AllCOMPortsList;
                 char[] splitChar = { '\0' };
-                return ((string[])(ports.Split(splitChar)))[index];
+                return AllCOMPortsList.Split(splitChar)[index];
             }
             else return ("");
         }
@@ -2422,7 +2414,7 @@ namespace SelroLix.SPC
                         {
                             int error = Marshal.GetLastWin32Error();
                             if ((error == (int)LastWin32Errors.ERROR_IO_PENDING) &&
-                                (UInt32)(m_CommAPI.WaitForSingleObject(hOverlapped, UInt32.MaxValue)) == 0)
+                                m_CommAPI.WaitForSingleObject(hOverlapped, UInt32.MaxValue) == 0)
                             {
                                 if (!m_CommAPI.GetOverlappedResult(hPort, pOverlapped, ref count, true))
                                 {
