@@ -477,7 +477,7 @@ namespace SelroLix.SPC
             dcb.fOutX = this.portSettings.OutX;
             dcb.fOutxCtsFlow = this.portSettings.OutCTS;
             dcb.fOutxDsrFlow = this.portSettings.OutDSR;
-            dcb.fParity = ((byte)this.portSettings.BasicSettings.Parity == 0) ? false : true;
+            dcb.fParity = (this.portSettings.BasicSettings.Parity == FTSPCParity.ftspcParityNone) ? false : true;
             dcb.fRtsControl = (DCB.RtsControlFlags)this.portSettings.RTSControl;
             dcb.fTXContinueOnXoff = this.portSettings.TxContinueOnXOff;
             dcb.Parity = this.portSettings.BasicSettings.Parity;
