@@ -2012,19 +2012,19 @@ namespace SelroLix.SPC
         /// The ftspcErrorParity passed here is ignored for every kind but ftspcEventError, so it
         /// acts only as a placeholder argument.
         /// </summary>
-        private void AddEventToQueue(FTSPCOnCommEvents OCC)
+        private void AddEventToQueue(FTSPCOnCommEvents CommEvent)
         {
-            AddEventToQueue(OCC, 0, FTSPCCommErrors.ftspcErrorParity);
+            AddEventToQueue(CommEvent, 0, FTSPCCommErrors.ftspcErrorParity);
         }
 
-        private void AddEventToQueue(FTSPCOnCommEvents OCC, UInt32 Param1)
+        private void AddEventToQueue(FTSPCOnCommEvents CommEvent, UInt32 Param1)
         {
-            AddEventToQueue(OCC, Param1, FTSPCCommErrors.ftspcErrorParity);
+            AddEventToQueue(CommEvent, Param1, FTSPCCommErrors.ftspcErrorParity);
         }
 
-        private void AddEventToQueue(FTSPCOnCommEvents OCC, FTSPCCommErrors Error)
+        private void AddEventToQueue(FTSPCOnCommEvents CommEvent, FTSPCCommErrors Error)
         {
-            AddEventToQueue(OCC, 0, Error);
+            AddEventToQueue(CommEvent, 0, Error);
         }
 
         /// <summary>
@@ -2035,11 +2035,11 @@ namespace SelroLix.SPC
         /// pending at a time. Error is stored only for ftspcEventError; for every other kind it
         /// is ignored.
         /// </summary>
-        private void AddEventToQueue(FTSPCOnCommEvents OCC, UInt32 Param1, FTSPCCommErrors Error)
+        private void AddEventToQueue(FTSPCOnCommEvents CommEvent, UInt32 Param1, FTSPCCommErrors Error)
         {
             lock (thisLock)
             {
-                switch (OCC)
+                switch (CommEvent)
                 {
                     case FTSPCOnCommEvents.ftspcEventCts:
                         if (isCTS) return;
@@ -2059,7 +2059,7 @@ namespace SelroLix.SPC
                         break;
                 }
                 TSPCEvent QE = new TSPCEvent();
-                QE.EV = OCC;
+                QE.EV = CommEvent;
                 QE.Param = Param1;
                 if (QE.EV == FTSPCOnCommEvents.ftspcEventError) QE.ErrorEvent = Error;
                 this.EventsQueue.Enqueue(QE);
